@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using System;

@@ -4,9 +4,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
@@ -70,7 +68,7 @@ namespace Blot
             // Saving comes first, while the patches are still in place. A failed save is dropped
             // so that unpatching still happens.
             try { BlotServer.SaveAll(); } catch { }
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
     }
 }

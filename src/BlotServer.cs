@@ -1,9 +1,7 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.GUI;
 using Jotunn.Managers;
 using Jotunn.Utils;
@@ -490,7 +488,7 @@ namespace Blot
             {
                 text += " - some of it over today's limit";
             }
-            Net.NoticeTo(puller.Uid, text, log: true);
+            Net.NoticeTo(puller.Uid, text, center: true);
             BlotPlugin.Log.LogInfo($"Offering by {puller.Name} ({puller.Account}): +{total} -> pool {State.Pool}, offered {State.Offered}. " +
                 string.Join(", ", lines.ConvertAll(l => $"{l.Prefab}x{l.Stack}={l.Points}{(l.Why.Length > 0 ? $" {l.Why}" : "")}")));
         }
@@ -568,7 +566,7 @@ namespace Blot
 
         public static void Announce(string text)
         {
-            Net.NoticeTo(0, text, log: true);     // every client
+            Net.NoticeTo(0, text, center: true);     // every client
         }
 
         private static void CheckMilestones(int before, int after)
@@ -2184,7 +2182,7 @@ namespace Blot
             {
                 return;
             }
-            Net.NoticeTo(who.Uid, CastVote(who, yes), log: false);
+            Net.NoticeTo(who.Uid, CastVote(who, yes), center: false);
         }
 
         private static void TickVote(double secs)

@@ -4,7 +4,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using Jotunn.Configs;
 using Jotunn;
 using Jotunn.Entities;
 using UnityEngine;
