@@ -178,8 +178,8 @@ namespace Host
             foreach (var thing in new[] { "Player_tombstone", "piece_workbench", "Beech1", "Rock_4" }) Prefab(thing);
 
             // Generated zones around the spawn, each with a tree and a rock.
-            for (int x = -8; x <= 8; x++)
-                for (int y = -8; y <= 8; y++)
+            for (int x = -12; x <= 12; x++)
+                for (int y = -12; y <= 12; y++)
                 {
                     var zone = new Vector2s(x, y);
                     zs.m_generatedZones.Add(zone);
