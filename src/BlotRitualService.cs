@@ -216,12 +216,14 @@ namespace Blot
         // is single-quoted instead, and it reads the same back.
         private static readonly System.Text.RegularExpressions.Regex PlainKey =
             new System.Text.RegularExpressions.Regex(@"^[A-Za-z0-9_][A-Za-z0-9_.()-]*$");
+        private static readonly System.Text.RegularExpressions.Regex Misread =
+            new System.Text.RegularExpressions.Regex(@"^([0-9].*|(?i:y|yes|n|no|true|false|on|off|null))$");
         /// <summary>
-        /// Keys that match PlainKey are written bare. Any other key is wrapped in single quotes
-        /// with inner quotes doubled, the YAML single-quote escape: it's becomes 'it''s'.
+        /// Keys that match PlainKey and not Misread are written bare. Any other key is wrapped in
+        /// single quotes with inner quotes doubled, the YAML single-quote escape: it's becomes 'it''s'.
         /// </summary>
         private static string Key(string prefab)
-            => PlainKey.IsMatch(prefab) ? prefab : "'" + prefab.Replace("'", "''") + "'";
+            => PlainKey.IsMatch(prefab) && !Misread.IsMatch(prefab) ? prefab : "'" + prefab.Replace("'", "''") + "'";
 
         private static string RenderOfferings(OfferingsTable t)
         {
