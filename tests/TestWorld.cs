@@ -69,25 +69,28 @@ namespace Blot.Tests
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
 
-        /// The host started as its own process on this folder, given the lines; what it printed.
-        public string RunChild(params string[] lines)
+        /// The host started as its own process on this folder, given the lines; once until()
+        /// holds (or 30 s have passed) its input ends. What it printed.
+        public string RunChild(Func<bool> until, params string[] lines)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
             start.ArgumentList.Add(typeof(GameHost).Assembly.Location);
             foreach (var a in Args) start.ArgumentList.Add(a);
             using var p = Process.Start(start);
+            var output = p.StandardOutput.ReadToEndAsync();
             foreach (var l in lines) p.StandardInput.WriteLine(l);
+            p.StandardInput.Flush();
+            for (var sw = Stopwatch.StartNew(); !until() && sw.Elapsed.TotalSeconds < 30;) System.Threading.Thread.Sleep(50);
             p.StandardInput.Close();
-            string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
-            return output;
+            return output.Result;
         }
 
         /// A stand-in's build output in this checkout, found from the tests' own folder.
         public static string BuiltFile(string project, string file)
         {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            string config = dir.Parent.Parent.Name;
+            var dir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            string config = dir.Parent.Name;
             while (!File.Exists(Path.Combine(dir.FullName, "Blot.sln"))) dir = dir.Parent;
             return Path.Combine(dir.FullName, "stubs", project, "bin", config, "net10.0", file);
         }
