@@ -28,14 +28,19 @@ namespace Blot.Tests
         [Fact]
         public void ADedicatedServerAnswersEachRemotePlayerAndShowsAdminCommandsOnlyToAdmins()
         {
-            using var w = TestWorld.Started("-nographics");
+            using var w = new TestWorld("-nographics");
+            File.WriteAllText(Path.Combine(w.Root, "adminlist.txt"), "76561190000000003\n");
+            w.Start();
             Assert.Contains("loaded (headless server)", string.Join("\n", w.Lines));
             w.Type("join bob 76561190000000002");
+            w.Type("join carl 76561190000000003");
             string help = w.Type("as bob blot help");
             Assert.Contains("[to bob] Blot_Reply: Blot commands", help);
             Assert.DoesNotContain("Admin:", help);
             Assert.DoesNotContain("ServerGuard", w.Type("as bob blot status"));
             Assert.Contains("Unknown or admin-only command `points`", w.Type("as bob blot points add 5"));
+            Assert.Contains("[to carl] Blot_Reply: Pool 5, offered 5.", w.Type("as carl blot points add 5"));
+            Assert.Contains("ServerGuard absent, dedicated world", w.Type("as carl blot status"));
         }
     }
 }
