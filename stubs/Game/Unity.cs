@@ -40,7 +40,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => o is Object u ? this == u : o is null && m_destroyed;
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object
@@ -50,8 +49,6 @@ namespace UnityEngine
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => !m_destroyed && activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public GameObject gameObject => this;
-
-        public GameObject() : this("") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -187,7 +184,6 @@ namespace UnityEngine
         public Transform parent { get; private set; }
         public int childCount => m_children.Count;
         public Vector3 position { get; set; }
-        public Quaternion rotation { get; set; } = Quaternion.identity;
 
         public Transform GetChild(int index) => m_children[index];
 
@@ -198,7 +194,7 @@ namespace UnityEngine
             p?.m_children.Add(this);
         }
 
-        internal virtual void CopyTo(Transform t) { t.position = position; t.rotation = rotation; }
+        internal virtual void CopyTo(Transform t) => t.position = position;
     }
 
     public class RectTransform : Transform
@@ -232,7 +228,6 @@ namespace UnityEngine
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public override string ToString() => $"({x:0.#}, {y:0.#}, {z:0.#})";
     }
 
     public struct Quaternion
@@ -315,9 +310,14 @@ public static class StandIn
     /// Every line the game would show, prefixed with where it shows.
     public static Action<string> Output = line => System.Console.WriteLine(line);
 
-    public static void Print(string line)
+    /// A text of several lines goes out a line at a time, each with the first line's prefix.
+    public static void Print(string text)
     {
-        lock (s_lock) Output?.Invoke(line);
+        int end = text.StartsWith("[") ? text.IndexOf("] ") : -1;
+        string prefix = end > 0 ? text.Substring(0, end + 2) : "";
+        var lines = text.Split('\n');
+        lock (s_lock)
+            for (int i = 0; i < lines.Length; i++) Output?.Invoke(i == 0 ? lines[i] : prefix + lines[i]);
     }
 
     internal static void Added(UnityEngine.MonoBehaviour mb)

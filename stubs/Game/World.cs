@@ -156,10 +156,8 @@ public class ZoneSystem : MonoBehaviour
 public class PlayerProfile
 {
     private readonly string m_playerName;
-    private readonly long m_playerID;
-    public PlayerProfile(string name, long playerID) { m_playerName = name; m_playerID = playerID; }
+    public PlayerProfile(string name) { m_playerName = name; }
     public string GetName() => m_playerName;
-    public long GetPlayerID() => m_playerID;
 }
 
 public class Game : MonoBehaviour

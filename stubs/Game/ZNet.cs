@@ -100,7 +100,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => $"{UserID}:{ID}";
 }
 
 public static class ZDOVars
@@ -278,7 +277,7 @@ public class ZNet : MonoBehaviour
     public static long SessionID { get; set; } = 1L;
 
     public struct CrossNetworkUserInfo { public Splatform.PlatformUserID m_id; }
-    public struct PlayerInfo { public string m_name; public ZDOID m_characterID; public CrossNetworkUserInfo m_userInfo; }
+    public struct PlayerInfo { public ZDOID m_characterID; public CrossNetworkUserInfo m_userInfo; }
 
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
@@ -297,7 +296,7 @@ public class ZNet : MonoBehaviour
 
     public List<PlayerInfo> GetPlayerList() => m_peers.Select(p => new PlayerInfo
     {
-        m_name = p.m_playerName, m_characterID = p.m_characterID,
+        m_characterID = p.m_characterID,
         m_userInfo = new CrossNetworkUserInfo { m_id = new Splatform.PlatformUserID("Steam", p.m_socket.GetHostName()) },
     }).ToList();
 

@@ -72,7 +72,7 @@ namespace Host
             main.AddComponent<ZNet>();
             main.AddComponent<ZNetScene>();
             var zs = main.AddComponent<ZoneSystem>();
-            main.AddComponent<Game>().m_playerProfile = new PlayerProfile(PlayerName, IdOf(PlatformId));
+            main.AddComponent<Game>().m_playerProfile = new PlayerProfile(PlayerName);
             if (!Headless) BuildGui(main);
             BuildWorld(zs);
             m_running = true;
@@ -250,7 +250,7 @@ namespace Host
                 case "blot": CommandManager.Instance.TryRun(line); break;
                 case "/blot": CommandManager.Instance.TryRun(line.Substring(1)); break;
                 case "burn": Burn(local, w.Skip(1)); break;
-                case "hover": Print("[hover] " + Regex.Replace(Obliterator.m_incinerateSwitch.GetHoverText(), "<[^>]*>", "").Replace("\n", "\n[hover] ")); break;
+                case "hover": Print("[hover] " + Regex.Replace(Obliterator.m_incinerateSwitch.GetHoverText(), "<[^>]*>", "")); break;
                 case "alt": Obliterator.m_incinerateSwitch.Interact(local, false, true); break;
                 case "screen": Screen(); break;
                 case "click": Click(rest); break;
