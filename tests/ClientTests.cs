@@ -4,8 +4,6 @@ namespace Blot.Tests
 {
     public class ClientTests
     {
-        private static int s_ids = 500;
-
         [Fact]
         public void TheLeverLineAndTheRitesWindowShowTheStateTheServerSent()
         {
@@ -33,10 +31,7 @@ namespace Blot.Tests
         [Fact]
         public void PerformThenConfirmProposesTheRiteAndClosesTheWindow()
         {
-            using var w = TestWorld.Started("--id", $"76561192000000{s_ids++}");
-            w.Type("burn TrophyEikthyr");
-            w.Type("blot points add 300");
-            w.Type("setkey defeated_gdking");
+            using var w = RiteTests.ReadyWorld();
             w.Type("alt");
             w.Type("click Perform");
             string armed = w.Type("screen");
@@ -51,16 +46,7 @@ namespace Blot.Tests
         [Fact]
         public void TheVoteBannerSendsAVoteAndLaterHidesItForThatVoteOnly()
         {
-            using var w = TestWorld.Started("--id", $"76561192000000{s_ids++}");
-            w.Type("burn TrophyEikthyr");
-            foreach (var name in new[] { "bob", "carl" })
-            {
-                w.Type($"join {name} 76561192000000{s_ids++}");
-                w.Type($"as {name} burn TrophyEikthyr");
-            }
-            w.Type("blot points add 300");
-            w.Type("setkey defeated_gdking");
-
+            using var w = RiteTests.ReadyWorld("bob", "carl");
             w.Type("as bob blot rite restock");
             string banner = w.Type("screen");
             Assert.Contains("[screen] Rite vote", banner);

@@ -10,9 +10,13 @@ namespace Blot.Tests
 
         /// The host and the named remote players have each offered a boss; the pool is filled
         /// and Restock's gate is open.
-        private static TestWorld ReadyWorld(params string[] players)
+        internal static TestWorld ReadyWorld(params string[] players) => Ready(NewWorld(), players);
+
+        internal static TestWorld NewWorld() => new TestWorld("--id", $"76561191000000{s_ids++}");
+
+        internal static TestWorld Ready(TestWorld w, params string[] players)
         {
-            var w = TestWorld.Started("--id", $"76561191000000{s_ids++}");
+            w.Start();
             w.Type("burn TrophyEikthyr");
             for (int i = 0; i < players.Length; i++)
             {
@@ -87,14 +91,9 @@ namespace Blot.Tests
                 Assert.Contains("Restock passes - you are the only voter online.", shown);
                 Assert.Contains("Host performed Restock.", shown);
             }
-            using var w = new TestWorld();
+            using var w = NewWorld();
             w.WriteFile(Path.Combine(w.ConfigDir, "com.seldavel.valheim.blot.cfg"), "[Rites]\nriteVote = false\n");
-            w.Start();
-            w.Type("burn TrophyEikthyr");
-            w.Type("join bob 76561190000000002");
-            w.Type("as bob burn TrophyEikthyr");
-            w.Type("blot points add 300");
-            w.Type("setkey defeated_gdking");
+            Ready(w, "bob");
             Assert.Contains("[to bob] Blot_Reply: Restock performed.", w.Type("as bob blot rite restock"));
         }
 

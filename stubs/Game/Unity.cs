@@ -48,7 +48,6 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => !m_destroyed && activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
         public GameObject(string name, params Type[] components)
         {

@@ -26,7 +26,7 @@ public struct Vector2s : IEquatable<Vector2s>
 public enum GlobalKeys
 {
     PlayerDamage, EnemyDamage, EnemySpeedSize, EnemyLevelUpRate, SkillGainRate, SkillReductionRate,
-    ResourceRate, CarryWeightRate, FoodRate, TeleportAll, DeathKeepEquip, PassiveMobs, NoMap, NoPortals,
+    ResourceRate, CarryWeightRate, FoodRate, TeleportAll, DeathKeepEquip, PassiveMobs,
     NonServerOption = 41,
 }
 
