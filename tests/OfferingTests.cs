@@ -30,6 +30,18 @@ namespace Blot.Tests
         }
 
         [Fact]
+        public void OnADedicatedServerTheClientBesideTheObliteratorReportsARemotePlayersOffering()
+        {
+            using var w = TestWorld.Started("-nographics");
+            w.Type("join bob 76561190000000002");
+            Assert.Contains("[to bob] Blot_Notice: True, The gods accept your offering: +3 (pool 3)", w.Type("as bob burn TrophyBoar:3"));
+            w.Type("join carl 76561190000000003");
+            Assert.Contains("Offering by carl (76561190000000003): +10", w.Type("as carl burn TrophyEikthyr"));
+            w.Type("leave bob");
+            Assert.Contains("[to carl] Blot_Notice: True, The gods accept your offering: +1 (pool 14)", w.Type("as carl burn TrophyBoar"));
+        }
+
+        [Fact]
         public void TheDailyCapClampsAnOfferingThenRefusesUntilReset()
         {
             using var w = TestWorld.Started();

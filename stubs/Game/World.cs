@@ -86,7 +86,14 @@ public class ZoneSystem : MonoBehaviour
         if (Player.m_localPlayer != null) players.Add(Player.m_localPlayer.transform.position);
         foreach (var peer in ZNet.instance.GetPeers())
             if (ZDOMan.instance.GetZDO(peer.m_characterID) is ZDO z) players.Add(z.GetPosition());
-        return players.Select(GetZone).Any(p => Math.Abs(p.x - zone.x) <= m_activeArea && Math.Abs(p.y - zone.y) <= m_activeArea);
+        return players.Any(p => InActiveArea(zone, p));
+    }
+
+    /// Whether a zone lies in the active area of a player standing at the point.
+    public bool InActiveArea(Vector2s zone, Vector3 point)
+    {
+        var p = GetZone(point);
+        return Math.Abs(p.x - zone.x) <= m_activeArea && Math.Abs(p.y - zone.y) <= m_activeArea;
     }
 
     /// Places a location: its proxy and one new object for each network view of its prefab. In
@@ -257,11 +264,14 @@ public class Incinerator : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetLeverHoverText() => Localization.instance.Localize("$piece_incinerator\n[<color=yellow><b>$KEY_Use</b></color>] $piece_incinerator_use");
 
-    /// The burn runs under the uid of whoever pulled: the owner of that player's character.
+    /// The burn runs under the uid of whoever pulled: the owner of that player's character. The
+    /// owner of the Obliterator runs it: this process, or a remote player's client.
     private bool OnIncinerate(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
-        if (!m_nview.IsOwner()) return false;
-        StartCoroutine(Incinerate(user.GetComponent<ZNetView>().GetZDO().GetOwner()));
+        long owner = m_nview.GetZDO().GetOwner();
+        if (!m_nview.IsOwner() && ZNet.instance.GetPeer(owner) == null) return false;
+        var burn = Incinerate(user.GetComponent<ZNetView>().GetZDO().GetOwner());
+        StartCoroutine(m_nview.IsOwner() ? burn : ZNet.AsClient(owner, burn));
         return true;
     }
 

@@ -2,8 +2,10 @@
 // server (ZNet) and its peers, routed RPCs, packages that really serialize, ZDOs and their manager,
 // the scene's prefabs and network views, and the platform's user id (Splatform). This process is
 // always the server; a remote peer is a record whose incoming calls the host hands in and whose
-// outgoing calls are printed.
+// outgoing calls are printed. A remote client's code that this process runs for it (ZNet.AsClient)
+// runs under that client's uid.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -146,7 +148,10 @@ public class ZDOMan
 
     public ZDOMan(long sessionID) { m_sessionID = sessionID; instance = this; }
 
-    public static long GetSessionID() => instance.m_sessionID;
+    /// The remote client whose code runs at the moment (ZNet.AsClient), else 0.
+    internal static long s_client;
+
+    public static long GetSessionID() => s_client != 0L ? s_client : instance.m_sessionID;
 
     public ZDO CreateNewZDO(Vector3 position, int prefab)
     {
@@ -251,6 +256,15 @@ public class ZRoutedRpc
     /// everybody, the call is printed for each peer it reaches.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
+        long client = ZDOMan.s_client;
+        if (client != 0L)
+        {
+            // A remote client's call to the server: the server handles it as itself.
+            ZDOMan.s_client = 0L;
+            try { if (targetPeerID == m_id) HandleRoutedRPC(client, methodName, parameters); }
+            finally { ZDOMan.s_client = client; }
+            return;
+        }
         if (targetPeerID == m_id || targetPeerID == 0L) HandleRoutedRPC(m_id, methodName, parameters);
         if (targetPeerID == m_id || ZNet.instance == null) return;
         foreach (var peer in ZNet.instance.GetPeers())
@@ -302,6 +316,20 @@ public class ZNet : MonoBehaviour
 
     public bool IsAdmin(string hostName) =>
         File.Exists(AdminListPath) && File.ReadAllLines(AdminListPath).Any(l => l.Trim() == hostName);
+
+    /// Steps a routine as the remote client uid runs it on its own machine.
+    public static IEnumerator AsClient(long uid, IEnumerator routine)
+    {
+        while (true)
+        {
+            ZDOMan.s_client = uid;
+            bool more;
+            try { more = routine.MoveNext(); }
+            finally { ZDOMan.s_client = 0L; }
+            if (!more) yield break;
+            yield return routine.Current;
+        }
+    }
 
     public void Connect(ZNetPeer peer) => m_peers.Add(peer);
     public void Disconnect(ZNetPeer peer) => m_peers.Remove(peer);

@@ -304,6 +304,7 @@ namespace Host
             peer.m_refPos = character.transform.position;
             m_remote[name] = (peer, character);
             ZNet.instance.RPC_CharacterID(peer.m_rpc, character.GetZDOID());
+            HandOver();
         }
 
         private void Leave(string name)
@@ -311,6 +312,19 @@ namespace Host
             if (!m_remote.Remove(name, out var r)) { Print($"[host] Nobody called {name} is here."); return; }
             ZNet.instance.Disconnect(r.Peer);
             ZNetScene.instance.Destroy(r.Character.gameObject);
+            HandOver();
+        }
+
+        /// As the game does on a dedicated server: the Obliterator, held by the server or by a
+        /// player who left, goes to the client of a player in whose area it lies, else back to
+        /// the server.
+        private void HandOver()
+        {
+            var zdo = Obliterator.m_nview.GetZDO();
+            if (!Headless || ZNet.instance.GetPeer(zdo.GetOwner()) != null) return;
+            var zone = ZoneSystem.GetZone(zdo.GetPosition());
+            var near = ZNet.instance.GetPeers().FirstOrDefault(p => ZoneSystem.instance.InActiveArea(zone, p.m_refPos));
+            zdo.SetOwner(near?.m_uid ?? ZNet.SessionID);
         }
 
         /// What a remote player's client sends: a typed `blot ...` goes to the server as a
