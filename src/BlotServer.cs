@@ -1945,6 +1945,14 @@ namespace Blot
                 {
                     if (!ZoneOccupied(zone, ignoreOccupancy))
                     {
+                        // What was built or tamed there while it waited spares it as well.
+                        if (Enumerable.Range(-1, 3).Any(x => Enumerable.Range(-1, 3).Any(y => index.TryGetValue(new Vector2s(zone.x + x, zone.y + y), out List<ZDO> l)
+                            && l.Any(z => IsPlayerMade(z) || z.GetBool(ZDOVars.s_tamed, false) || playerNames.Contains(z.GetPrefab())))))
+                        {
+                            queued.Remove(zone);
+                            skippedBuilt++;
+                            continue;
+                        }
                         RegrowZone(zone, index, false);
                         queued.Remove(zone);
                         lateDone++;

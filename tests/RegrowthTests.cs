@@ -1,4 +1,5 @@
 using System.IO;
+using UnityEngine;
 using Xunit;
 
 namespace Blot.Tests
@@ -16,13 +17,16 @@ namespace Blot.Tests
             Assert.Empty(RestockTests.Around(640f, -640f, 40f));
             Assert.False(ZoneSystem.instance.m_locationInstances[new Vector2s(11, 0)].m_placed);
             Assert.True(Generated(-2, 2));
+            // A build put up in a waiting zone spares it and its neighbours too.
+            ZDOMan.instance.CreateNewZDO(new Vector3(-128f, 0f, 0f), "piece_workbench".GetStableHashCode()).Set(ZDOVars.s_creator, 7L);
 
             w.Type("goto 3000 3000");
-            Assert.Contains("[centre] Regrowth complete: 581 zones renewed.", w.Type("wait 35"));
+            Assert.Contains("[centre] Regrowth complete: 575 zones renewed.", w.Type("wait 35"));
             Assert.False(Generated(-2, 2));
+            Assert.Contains("piece_workbench@", string.Join(" ", RestockTests.Around(-128f, 0f, 1f)));
             // Spared with their neighbours: the Obliterator, the player's workbench, the tamed
             // wolf and the tombstone.
-            foreach (var (x, y) in new[] { (0, 0), (1, -1), (4, -4), (5, -3), (2, 2), (3, 3), (-3, -3), (-4, -2) })
+            foreach (var (x, y) in new[] { (0, 0), (1, -1), (4, -4), (5, -3), (2, 2), (3, 3), (-3, -3), (-4, -2), (-2, 0), (-2, 1) })
                 Assert.True(Generated(x, y), $"zone {x},{y}");
             Assert.NotEmpty(RestockTests.Around(-200f, -200f, 1f));
         }
