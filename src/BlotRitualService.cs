@@ -378,6 +378,8 @@ namespace Blot
                 // merged in only here, so from version 2 on, a deleted line stays deleted.
                 if (t.Version < 2)
                 {
+                    // An items key with no value can deserialize as null.
+                    if (t.Items == null) t.Items = new Dictionary<string, OfferingDef>();
                     int added = 0;
                     foreach (var kv in DefaultOfferings().Items)
                         if (!t.Items.ContainsKey(kv.Key)) { t.Items[kv.Key] = kv.Value; added++; }
