@@ -65,9 +65,9 @@ namespace Blot
 
         private void OnDestroy()
         {
-            // Saving comes first, while the patches are still in place. A failed save is dropped
+            // Saving comes first, while the patches are still in place. A failed save is logged
             // so that unpatching still happens.
-            try { BlotServer.SaveAll(); } catch { }
+            try { BlotServer.SaveAll(); } catch (Exception ex) { Log.LogError($"Final save: {ex}"); }
             _harmony?.UnpatchAll(Guid);
         }
     }
