@@ -1854,6 +1854,7 @@ namespace Blot
                 {
                     set.Add(PrefabName(view.gameObject).GetStableHashCode());
                 }
+                loc.m_prefab.Release();     // the set is kept; the asset is not needed again
                 LocationPrefabSets[key] = set;
                 return set;
             }

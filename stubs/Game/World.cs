@@ -38,6 +38,7 @@ public class SoftReference<T> where T : class
     public T Asset { get; private set; }
     public SoftReference(string name, T source) { Name = name; m_source = source; }
     public void Load() => Asset = m_source;
+    public void Release() => Asset = null;
 }
 
 public class ZoneSystem : MonoBehaviour
