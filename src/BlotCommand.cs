@@ -1,5 +1,4 @@
 using Jotunn.Entities;
-using Jotunn.Managers;
 
 namespace Blot
 {

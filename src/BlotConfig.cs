@@ -1,12 +1,4 @@
 using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Managers;
-using Jotunn.Utils;
-using System;
-using Blot;
-using UnityEngine;
-using Random = UnityEngine.Random;
-using Object = System.Object;
 
 namespace Blot
 {

@@ -2,7 +2,6 @@ using System;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Blot
 {

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Jotunn;
-using Jotunn.Managers;
-using UnityEngine;
 
 namespace Blot
 {

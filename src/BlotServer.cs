@@ -1,10 +1,4 @@
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Entities;
-using Jotunn.GUI;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Blot
 {

@@ -1,13 +1,5 @@
 using System;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Managers;
-using Jotunn.Utils;
-using Jotunn;
-using Jotunn.Entities;
-using UnityEngine;
-using Blot;
 
 namespace Blot
 {

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Blot

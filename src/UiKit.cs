@@ -1,7 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx.Configuration;
 using Jotunn.GUI;
 using Jotunn.Managers;
 using TMPro;
