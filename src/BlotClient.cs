@@ -132,7 +132,7 @@ namespace Blot
             if (ZRoutedRpc.instance == null || ZNet.instance == null) return "Not connected to a world.";
             var pkg = new ZPackage();
             pkg.Write(text);
-            Net.ToServer("Blot_Command", pkg);
+            Net.ToServer(Net.Command, pkg);
             return null;
         }
 

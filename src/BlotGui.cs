@@ -199,7 +199,7 @@ namespace Blot
             var pkg = new ZPackage();
             pkg.Write(BlotClient.S.VoteId);
             pkg.Write(yes);
-            Net.ToServer("Blot_Vote", pkg);
+            Net.ToServer(Net.Vote, pkg);
             // A ballot cast is not a ballot waiting to be cast.
             _dismissedVote = BlotClient.S.VoteId;
         }

@@ -552,7 +552,7 @@ namespace Blot
             pkg.Write(mine?.Total ?? 0);
             pkg.Write(BlotConfig.DailyCapEnabled.Value ? BlotConfig.DailyCapPoints.Value : 0);
             pkg.Write(mine != null && mine.CapDay == CapDay() ? mine.CapUsed : 0);
-            Net.ToClient(w.Uid, "Blot_State", pkg);
+            Net.ToClient(w.Uid, Net.State, pkg);
         }
 
         // ------------------------------------------------------------ milestones
@@ -924,7 +924,7 @@ namespace Blot
         {
             ZPackage pkg = new ZPackage();
             pkg.Write(text ?? "");
-            Net.ToClient(who.Uid, "Blot_Reply", pkg);
+            Net.ToClient(who.Uid, Net.Reply, pkg);
         }
 
         /// <summary>Server operator: the host, a server admin, or ServerGuard staff.</summary>

@@ -115,7 +115,7 @@ namespace Blot
                     if (item.m_customData != null && item.m_customData.ContainsKey("valcoin")) flags |= 4;
                     pkg.Write(flags);
                 }
-                Net.ToServer("Blot_Offering", pkg);
+                Net.ToServer(Net.Offering, pkg);
             }
             catch (Exception ex) { BlotPlugin.Log.LogWarning("Offering snapshot failed: " + ex.Message); }
         }
