@@ -188,18 +188,12 @@ namespace Blot
         {
             // Version 2 marks the catalogue as complete, so a freshly written default file is
             // never upgraded again.
-            var t = new OfferingsTable { Version = 2, RepeatBossPoints = 1, DefaultTrophyPoints = 0 };
+            var t = new OfferingsTable { Version = OfferingsVersion, RepeatBossPoints = 1, DefaultTrophyPoints = 0 };
             foreach (var d in DefaultItems()) t.Items[d.Prefab] = new OfferingDef { Points = d.Points, Kind = d.Kind };
             return t;
         }
 
-        private static readonly string[] Sections =
-        {
-            "Bosses, by biome - full value the first time an account offers one",
-            "Biome Lords (the BiomeLords mod) - half the boss of their biome",
-            "Rare trophies and items - every copy",
-            "Creature trophies - every copy"
-        };
+        private static readonly string[] Sections = { SecBoss, SecLord, SecRare, SecTrophy };
         private const string SecBoss = "Bosses, by biome - full value the first time an account offers one";
         private const string SecLord = "Biome Lords (the BiomeLords mod) - half the boss of their biome";
         private const string SecRare = "Rare trophies and items - every copy";
@@ -242,7 +236,7 @@ namespace Blot
                 "# PrefabName is the game's internal name (TrophyBoar, not \"Boar Trophy\").\n" +
                 "# Anything not listed scores 0. Delete this file to get the default list back.\n" +
                 "\n" +
-                "version: " + 2 + "\n" +
+                "version: " + OfferingsVersion + "\n" +
                 "\n" +
                 "# Points for a boss or Lord offering after the account's first one.\n" +
                 "repeatBossPoints: " + t.RepeatBossPoints + "\n" +
@@ -273,10 +267,9 @@ namespace Blot
                       .Append(", kind: ").Append(d.Kind).Append(" }\n");
                 }
             }
-            // Sections are matched to DefaultItem.Section by exact string equality, so each Sec*
-            // constant must stay identical to its entry in Sections. Prefabs outside the catalogue
-            // go under SecOwn in ordinal order, so the file's order never depends on dictionary
-            // order.
+            // Sections are matched to DefaultItem.Section by exact string equality. Prefabs
+            // outside the catalogue go under SecOwn in ordinal order, so the file's order never
+            // depends on dictionary order.
             foreach (var s in Sections) section(s, DefaultItems().Where(d => d.Section == s).Select(d => d.Prefab));
             section(SecOwn, t.Items.Keys.Where(k => !known.Contains(k)).OrderBy(k => k, System.StringComparer.Ordinal));
             // With no items, an explicit empty map follows items:, so the table reads back empty
@@ -373,7 +366,7 @@ namespace Blot
                 bool upgraded = false;
                 // A file with no version key reads as 0 and is upgraded too. Default items are
                 // merged in only here, so from version 2 on, a deleted line stays deleted.
-                if (t.Version < 2)
+                if (t.Version < OfferingsVersion)
                 {
                     // An items key with no value can deserialize as null.
                     if (t.Items == null) t.Items = new Dictionary<string, OfferingDef>();
@@ -381,7 +374,7 @@ namespace Blot
                     foreach (var kv in DefaultOfferings().Items)
                         if (!t.Items.ContainsKey(kv.Key)) { t.Items[kv.Key] = kv.Value; added++; }
                     if (t.DefaultTrophyPoints == 1) t.DefaultTrophyPoints = 0;
-                    t.Version = 2;
+                    t.Version = OfferingsVersion;
                     notes.Add($"upgraded to the full list (+{added} items)");
                     upgraded = true;
                 }
