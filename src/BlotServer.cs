@@ -664,10 +664,10 @@ namespace Blot
             ActiveBlessing b = State.Blessings.FirstOrDefault(x => x.Id == idOrKey || x.Key == idOrKey);
             if (b == null)
             {
-                BlessingDef def0 = Tables.FindBlessing(idOrKey);
-                if (def0 != null)
+                BlessingDef def = Tables.FindBlessing(idOrKey);
+                if (def != null)
                 {
-                    b = State.Blessings.FirstOrDefault(x => x.Id == def0.Id);
+                    b = State.Blessings.FirstOrDefault(x => x.Id == def.Id);
                 }
             }
             if (b == null)
@@ -1586,11 +1586,11 @@ namespace Blot
                     yield return null;
                 }
             }
-            string report1 = $"Restock {(dry ? "(dry run) would refill" : "refilled")} {done} place(s); {queued.Count} " +
+            string summary = $"Restock {(dry ? "(dry run) would refill" : "refilled")} {done} place(s); {queued.Count} " +
                 $"near players{(dry ? "" : " wait for them to leave")}; skipped {skippedBuilt} with player builds, {skippedList} on the skip list, {unknown} unknown; " +
                 $"{_restockTwins} leftover duplicate(s) removed. {sw.Elapsed.TotalSeconds:0.0} s.";
-            BlotPlugin.Log.LogInfo(report1);
-            report?.Invoke(report1);
+            BlotPlugin.Log.LogInfo(summary);
+            report?.Invoke(summary);
             bool world = !dry && radius <= 0f;
             if (world)
             {
@@ -1631,12 +1631,12 @@ namespace Blot
             {
                 yield break;
             }
-            string report2 = $"Restock finished: {done + late} place(s) refilled ({late} after players left), {queued.Count} still occupied after 60 min, " +
+            string finalSummary = $"Restock finished: {done + late} place(s) refilled ({late} after players left), {queued.Count} still occupied after 60 min, " +
                 $"{skippedBuilt} skipped (player builds), {skippedList} on the skip list, {unknown} unknown, {_restockTwins} leftover duplicate(s) removed. {sw.Elapsed.TotalMinutes:0.0} min.";
-            BlotPlugin.Log.LogInfo(report2);
+            BlotPlugin.Log.LogInfo(finalSummary);
             if (late > 0 || queued.Count > 0)
             {
-                report?.Invoke(report2);
+                report?.Invoke(finalSummary);
             }
             if (world)
             {
@@ -1644,8 +1644,8 @@ namespace Blot
                 {
                     Discord.Public($":classical_building: Restock complete: {done + late} places refilled.");
                 }
-                Discord.Admin($":classical_building: {report2}");
-                AddLog(report2);
+                Discord.Admin($":classical_building: {finalSummary}");
+                AddLog(finalSummary);
             }
         }
 
@@ -1877,14 +1877,14 @@ namespace Blot
 
             // A zone and its neighbours are spared when it holds a player build, a tamed creature
             // or a prefab from the protect list.
-            var playerNames = new HashSet<int>(BlotConfig.RegrowthProtectPrefabs.Value.Split(',')
+            var protectedPrefabs = new HashSet<int>(BlotConfig.RegrowthProtectPrefabs.Value.Split(',')
                 .Select(s => s.Trim()).Where(s => s.Length > 0).Select(s => s.GetStableHashCode()));
             var protectedZones = new HashSet<Vector2s>();
             foreach (var kv in index)
             {
                 foreach (ZDO z in kv.Value)
                 {
-                    if (IsPlayerMade(z) || z.GetBool(ZDOVars.s_tamed, false) || playerNames.Contains(z.GetPrefab()))
+                    if (IsPlayerMade(z) || z.GetBool(ZDOVars.s_tamed, false) || protectedPrefabs.Contains(z.GetPrefab()))
                     {
                         for (int x = -1; x <= 1; x++)
                         {
@@ -1941,7 +1941,7 @@ namespace Blot
                     {
                         // What was built or tamed there while it waited spares it as well.
                         if (Enumerable.Range(-1, 3).Any(x => Enumerable.Range(-1, 3).Any(y => index.TryGetValue(new Vector2s(zone.x + x, zone.y + y), out List<ZDO> l)
-                            && l.Any(z => IsPlayerMade(z) || z.GetBool(ZDOVars.s_tamed, false) || playerNames.Contains(z.GetPrefab())))))
+                            && l.Any(z => IsPlayerMade(z) || z.GetBool(ZDOVars.s_tamed, false) || protectedPrefabs.Contains(z.GetPrefab())))))
                         {
                             queued.Remove(zone);
                             skippedBuilt++;
@@ -1954,16 +1954,16 @@ namespace Blot
                 }
             }
 
-            string report1 = $"Regrowth {(dry ? "(dry run) would renew" : "complete:")} {renewed + lateDone} zone(s) renewed, {skippedBuilt} skipped " +
+            string summary = $"Regrowth {(dry ? "(dry run) would renew" : "complete:")} {renewed + lateDone} zone(s) renewed, {skippedBuilt} skipped " +
                 $"(player presence), {queued.Count} still occupied. {sw.Elapsed.TotalSeconds:0.0} s.";
-            BlotPlugin.Log.LogInfo(report1);
-            report?.Invoke(report1);
+            BlotPlugin.Log.LogInfo(summary);
+            report?.Invoke(summary);
             if (!dry && radius <= 0f)
             {
                 Announce($"Regrowth complete: {renewed + lateDone} zones renewed.");
                 Discord.Public($":herb: Regrowth complete: {renewed + lateDone:N0} zones renewed, {skippedBuilt} skipped (player builds).");
-                Discord.Admin($":herb: {report1}");
-                AddLog(report1);
+                Discord.Admin($":herb: {summary}");
+                AddLog(summary);
             }
         }
 
@@ -1994,13 +1994,13 @@ namespace Blot
             {
                 return cost;
             }
-            ZoneSystem z2 = ZoneSystem.instance;
-            z2.m_generatedZones.Remove(zone);
+            ZoneSystem zs = ZoneSystem.instance;
+            zs.m_generatedZones.Remove(zone);
             // The location proxy keeps its m_placed flag, so the location would never generate again.
-            if (z2.m_locationInstances.TryGetValue(zone, out ZoneSystem.LocationInstance inst))
+            if (zs.m_locationInstances.TryGetValue(zone, out ZoneSystem.LocationInstance inst))
             {
                 inst.m_placed = false;
-                z2.m_locationInstances[zone] = inst;
+                zs.m_locationInstances[zone] = inst;
             }
             return cost + 1;
         }
@@ -2022,7 +2022,7 @@ namespace Blot
                 return;
             }
             ZDOID zid = pkg.ReadZDOID();
-            long puller = pkg.ReadLong();
+            long pullerUid = pkg.ReadLong();
             int n = pkg.ReadInt();
             var items = new List<KeyValuePair<string, int>>();
             var flags = new List<int>();
@@ -2049,24 +2049,24 @@ namespace Blot
                 BlotPlugin.Log.LogWarning($"Offering report from {sender}, who does not own that Obliterator - ignored.");
                 return;
             }
-            Who puller2 = Accounts.FromSender(puller);
-            if (puller2 == null || string.IsNullOrEmpty(puller2.Account))
+            Who puller = Accounts.FromSender(pullerUid);
+            if (puller == null || string.IsNullOrEmpty(puller.Account))
             {
                 return;
             }
-            if (Vector3.Distance(puller2.Position, zdo.GetPosition()) > 15f)
+            if (Vector3.Distance(puller.Position, zdo.GetPosition()) > 15f)
             {
-                BlotPlugin.Log.LogWarning($"Offering by {puller2.Name} who is not at the Obliterator - ignored.");
+                BlotPlugin.Log.LogWarning($"Offering by {puller.Name} who is not at the Obliterator - ignored.");
                 return;
             }
 
-            List<ScoreLine> lines = Score(puller2.Account, puller2.Name, items, flags, apply: true);
+            List<ScoreLine> lines = Score(puller.Account, puller.Name, items, flags, apply: true);
             int total = 0;
             foreach (ScoreLine l in lines)
             {
                 total += l.Points;
             }
-            ReportOffering(puller2, lines, total);
+            ReportOffering(puller, lines, total);
         }
 
         // ------------------------------------------------------------ rite voting
