@@ -1518,7 +1518,7 @@ namespace Blot
         private static IEnumerable<ZDO> ObjectsWithin(Dictionary<Vector2s, List<ZDO>> index, Vector3 center, float radius)
         {
             Vector2s zone = ZoneSystem.GetZone(center);
-            int span = Mathf.CeilToInt(radius / 64f) + 1;
+            int span = Mathf.CeilToInt(radius / ZoneSystem.c_ZoneSize) + 1;
             for (int x = zone.x - span; x <= zone.x + span; x++)
             {
                 for (int y = zone.y - span; y <= zone.y + span; y++)
