@@ -184,7 +184,7 @@ namespace Blot
                     if (incinerator == null) return true;
                     // Holds are excluded so that holding the lever keeps burning. Either Alt key
                     // counts as an alt use.
-                    bool wantsRites = (hold == false) && (alt || ZInput.GetKey(KeyCode.LeftAlt, true)
+                    bool wantsRites = !hold && (alt || ZInput.GetKey(KeyCode.LeftAlt, true)
                                       || ZInput.GetKey(KeyCode.RightAlt, true));
                     if (!wantsRites) return true;
                     BlotGui.OpenRites();

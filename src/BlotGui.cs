@@ -66,7 +66,7 @@ namespace Blot
                 }
                 // States are compared by reference. Each package makes a new ClientState, so any
                 // new package or confirm change rebuilds.
-                if (_ritesBuiltFor != (object)BlotClient.S || _ritesBuiltConfirm != _confirm) BuildRites();
+                if (_ritesBuiltFor != BlotClient.S || _ritesBuiltConfirm != _confirm) BuildRites();
             }
             else
             {
@@ -81,7 +81,7 @@ namespace Blot
                     _voteBuiltFor = null;
                 }
                 // Also rebuilt each second so that the countdown keeps moving between packages.
-                if (_voteBuiltFor != (object)BlotClient.S || Time.time - _voteBuiltAt > 1f) BuildVote();
+                if (_voteBuiltFor != BlotClient.S || Time.time - _voteBuiltAt > 1f) BuildVote();
             }
             else
             {
