@@ -111,7 +111,7 @@ namespace Blot
             return Path.Combine(BepInEx.Paths.ConfigPath, "Blot", worldUid.ToString(CultureInfo.InvariantCulture));
         }
 
-        private static string P(string file)
+        private static string DataFile(string file)
         {
             return Path.Combine(DataDir, file);
         }
@@ -126,8 +126,8 @@ namespace Blot
             WorldUid = world.m_uid;
             DataDir = DirFor(WorldUid);
             Directory.CreateDirectory(DataDir);
-            State = YamlIO.Load<BlotState>(P("state.yaml"));
-            Contrib = YamlIO.Load<ContributionsDoc>(P("contributions.yaml"));
+            State = YamlIO.Load<BlotState>(DataFile("state.yaml"));
+            Contrib = YamlIO.Load<ContributionsDoc>(DataFile("contributions.yaml"));
             // Rites this world no longer has stop announcing.
             State.RitesAnnouncedReady.RemoveAll(name => !TryParseRite(name, out _));
             Active = true;
@@ -183,8 +183,8 @@ namespace Blot
             {
                 return;
             }
-            YamlIO.Save(P("state.yaml"), State);
-            YamlIO.Save(P("contributions.yaml"), Contrib);
+            YamlIO.Save(DataFile("state.yaml"), State);
+            YamlIO.Save(DataFile("contributions.yaml"), Contrib);
             _dirty = false;
         }
 
